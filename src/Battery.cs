@@ -440,7 +440,7 @@ static class Battery {
                 if (chars.Status != GattCommunicationStatus.Success || chars.Characteristics.Count == 0) continue;
                 var read = await chars.Characteristics[0].ReadValueAsync(BluetoothCacheMode.Uncached);
                 if (read.Status == GattCommunicationStatus.Success && read.Value.Length > 0)
-                    return Math.Min(100, DataReader.FromBuffer(read.Value).ReadByte());
+                    return Math.Min(100, (int)DataReader.FromBuffer(read.Value).ReadByte());
             }
             return -1;
         } finally { foreach (var s in svc.Services) s.Dispose(); }

@@ -529,7 +529,7 @@ static class Program
     static async void RefreshMedia()
     {
         // Media is not queried when the Media action is hidden.
-        if (!Prefs.Current.Shows(nameof(QuickActions.Media))) return;
+        if (!Prefs.Current.Shows(nameof(Media))) return;
         LastMedia = await Media.Get();
         foreach (var b in bars) b.ShowMedia(LastMedia);
     }
