@@ -233,6 +233,8 @@ internal static class L
         ["PC stats (CPU, graphics card, memory, internet)"] = "נתוני מחשב (מעבד, כרטיס מסך, זיכרון, אינטרנט)",
         ["NVIDIA clip and screenshot"] = "קליפ וצילום מסך של NVIDIA",
         ["Memory"] = "זיכרון",
+        ["Processor"] = "מעבד",
+        ["Graphics card"] = "כרטיס מסך",
         ["CPU and graphics card use, memory used / installed, and download / upload speed of all connected networks"] = "שימוש במעבד ובכרטיס המסך, זיכרון בשימוש / מותקן, ומהירות ההורדה / ההעלאה של כל הרשתות המחוברות",
 
         // Small buttons and tooltips
