@@ -1,7 +1,7 @@
 using System.Windows;
 
 /// <summary>The settings window.</summary>
-class SettingsWindow : Window
+partial class SettingsWindow : Window
 {
     public SettingsWindow(int page) { }
 }
