@@ -128,6 +128,7 @@ internal static class L
         ["Click a box and press the keys. Set the same keys in Discord > Settings > Keybinds (Toggle Mute / Toggle Deafen)."] = "לחצו על תיבה ואז על המקשים. הגדירו את אותם מקשים ב-Discord > הגדרות > Keybinds (Toggle Mute / Toggle Deafen).",
         ["Timer"] = "טיימר",
         ["\"Save last clip\" on the bar's camera button saves this much (NVIDIA's Alt+F10) to your Videos\\NVIDIA folder. To change it: Change in NVIDIA... > Settings > Video capture > Instant Replay length."] = "\"שמירת הקליפ האחרון\" בכפתור המצלמה שבסרגל שומרת את הזמן הזה (Alt+F10 של NVIDIA) לתיקייה Videos\\NVIDIA. כדי לשנות: שינוי ב-NVIDIA... > הגדרות > לכידת וידאו > אורך Instant Replay.",
+        ["Change in NVIDIA..."] = "שינוי ב-NVIDIA...",
         ["Add"] = "הוספה",
         ["slow"] = "איטי",
         ["fast"] = "מהיר",

@@ -1,0 +1,1 @@
+partial class SettingsWindow { System.Windows.UIElement PhonePage() => new System.Windows.Controls.TextBlock(); }
