@@ -522,13 +522,13 @@ partial class SettingsWindow : Window
         })
             page.Children.Add(Part(part, L.T(text)));
         page.Children.Add(Heading("Good to know"));
-        foreach (var text in new[]
+        foreach (var text in L.T(new[]
         {
             "GlassDock never touches game files or game memory.",
             "Turn any part of the bar on or off in the Bar tab. Big text mode, colors and animations are in the Look tab.",
             "The GlassDock icon near the clock: Settings, Show bar, Exit. Exit also turns Ad block off and removes internet blocks.",
-        })
-            page.Children.Add(Note(L.T(text)));
+        }))
+            page.Children.Add(Note(text));
         return page;
     }
     #endregion
