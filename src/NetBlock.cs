@@ -59,7 +59,7 @@ static class NetBlock
     /// A single-quoted PowerShell string takes everything literally except its quotes. PowerShell
     /// also reads the typographic single quotes as quotes, so each of them is doubled as well.
     /// </summary>
-    static string Quote(string text) => "'" + Regex.Replace(text, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
+    internal static string Quote(string text) => "'" + Regex.Replace(text, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 
     /// <summary>
     /// True when the script ran to its end without an error. Windows asks Yes/No first; a No

@@ -63,8 +63,7 @@ static class Phone
         try { policy.Rules.Item(RuleName); return true; }
         catch (Exception e) when (e is FileNotFoundException or COMException) { }
         // Private networks only: a phone on a public network is not on the home Wi-Fi.
-        var exe = Environment.ProcessPath!.Replace("'", "''");
-        return NetBlock.Run($"New-NetFirewallRule -DisplayName '{RuleName}' -Direction Inbound -Protocol TCP -LocalPort {Port} -Program '{exe}' -Profile Private -Action Allow | Out-Null").GetAwaiter().GetResult();
+        return NetBlock.Run($"New-NetFirewallRule -DisplayName '{RuleName}' -Direction Inbound -Protocol TCP -LocalPort {Port} -Program {NetBlock.Quote(Environment.ProcessPath!)} -Profile Private -Action Allow | Out-Null").GetAwaiter().GetResult();
     }
 
     /// <summary>Starts listening; throws SocketException when the port cannot be had. Calling it again
