@@ -36,8 +36,10 @@ static class AdBlock {
     // DNS to go back to, for a connection with an existing manual setup.
     static string[] StaticDns(string id) =>
         [.. new[] { "Tcpip", "Tcpip6" }
-            .SelectMany(k => (Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{k}\Parameters\Interfaces\{id}")
-                ?.GetValue("NameServer") as string ?? "").Split([',', ' '], StringSplitOptions.RemoveEmptyEntries))];
+            .SelectMany(k => {
+                using var key = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{k}\Parameters\Interfaces\{id}");
+                return (key?.GetValue("NameServer") as string ?? "").Split([',', ' '], StringSplitOptions.RemoveEmptyEntries);
+            })];
 
     // Our servers may carry an interface suffix from a saved setup ("...%7"),
     // so compare only the address part.
@@ -83,7 +85,8 @@ static class AdBlock {
     public static async Task<bool> Toggle()
     {
         var on = !IsOn;
-        var adapters = Adapters(withAdGuard: !on);
+        // Switching off touches only the adapters that carry our servers, as OffScript does.
+        var adapters = Adapters(withAdGuard: !on).Where(a => on || Ours(a.Dns) || Ours(a.Static)).ToList();
         if (adapters.Count == 0) throw new InvalidOperationException(L.T("No network connection found."));
         var saved = Prefs.Current.AdBlockSaved;
         // Only the first run of the script changes state; if it fails, nothing is saved and the
@@ -91,7 +94,7 @@ static class AdBlock {
         if (!await NetBlock.Run(Script(adapters.Select(a => (a.Index, a.V6, saved.GetValueOrDefault(a.Id))), on))) return !on;
         foreach (var a in adapters)
             if (on && a.Static.Length > 0 && !Ours(a.Static)) saved[a.Id] = a.Static;
-            else if (!on) saved.Remove(a.Id);
+            else if (!on || a.Static.Length == 0) saved.Remove(a.Id);
         Prefs.Current.Save();
         return on;
     }

@@ -94,6 +94,7 @@ partial class Bar : Window
     DispatcherTimer openTick;
     static CancellationTokenSource shareStop;
     static string shareNote;
+    static int shareNoteCount;
     static Bar shareShown;
     static int sharePercent = -1;
     Popup sharePop;
@@ -138,6 +139,7 @@ partial class Bar : Window
     {
         CloseBubble();
         CloseCover();
+        CloseShare();
         Content = Build();
         ShowMedia(Program.LastMedia);
         if (IsOpen)
@@ -2548,12 +2550,13 @@ partial class Bar : Window
     void Note(string text)
     {
         shareNote = text;
+        var number = ++shareNoteCount;
         shareShown?.ShowShare();
         Dispatcher.BeginInvoke(new Func<Task>(async () =>
         {
             await Task.Delay(3000);
-            // A newer note replaced this one, so it is left in place.
-            if (shareNote != text) return;
+            // A newer note replaced this one, even with the same text, so it is left in place.
+            if (shareNoteCount != number || shareNote != text) return;
             shareNote = null;
             shareShown?.ShowShare();
         }));

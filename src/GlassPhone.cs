@@ -125,7 +125,8 @@ static class PhoneCommands
     static string?         cover;
 
     /// <summary>
-    /// This is async void, so an exception after the await is not seen by State.
+    /// This is async void, so a failed read is caught here: State would never see it, and it
+    /// would end the program.
     /// </summary>
     static async void ReadSong()
     {
@@ -141,6 +142,7 @@ static class PhoneCommands
             // clear its art.
             cover = Jpeg(song.Cover as BitmapSource);
         }
+        catch (Exception) { }          // the last song read stays until the next change
         finally { reading = false; }   // a failed read must not freeze the song forever
     }
 

@@ -530,7 +530,8 @@ static class Program
     {
         // Media is not queried when the Media action is hidden.
         if (!Prefs.Current.Shows(nameof(Media))) return;
-        LastMedia = await Media.Get();
+        // A session that fails mid-read leaves the last song shown; async void would end the program.
+        try { LastMedia = await Media.Get(); } catch (Exception) { return; }
         foreach (var b in bars) b.ShowMedia(LastMedia);
     }
 

@@ -84,7 +84,7 @@ internal static class Share
             long sent = 0;
             int shown = -1;
             // Progress is counted from bytes written to the request, not from bytes read off disk.
-            while (await file.ReadAsync(buffer, stop) is var read and > 0)
+            while (await file.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, length - sent)), stop) is var read and > 0)
             {
                 await to.WriteAsync(buffer.AsMemory(0, read), stop);
                 sent += read;
