@@ -30,10 +30,10 @@ partial class Bar : Window
         "Progress", typeof(double), typeof(Bar),
         new PropertyMetadata(0.0, (d, _) => ((Bar)d).Place()));
 
-    static readonly Brush White = Brushes.White;
-    static readonly Brush OnColor = new SolidColorBrush(Color.FromRgb(120, 200, 255));
-    static readonly Brush Faint = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
-    static readonly Brush Line = new SolidColorBrush(Color.FromArgb(70, 255, 255, 255));
+    internal static readonly Brush White = Brushes.White;
+    internal static readonly Brush OnColor = new SolidColorBrush(Color.FromRgb(120, 200, 255));
+    internal static readonly Brush Faint = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
+    internal static readonly Brush Line = new SolidColorBrush(Color.FromArgb(70, 255, 255, 255));
 
     public static readonly (string, string)[] Modules =
     {

@@ -4,6 +4,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
+// The bar's own brushes (White, OnColor, Faint, Line), so both windows share one look.
+using static Bar;
 
 /// <summary>
 /// The settings window: every preference the bars read, one tab per page, built in code with the
@@ -11,10 +13,6 @@ using System.Windows.Media;
 /// </summary>
 partial class SettingsWindow : Window
 {
-    static readonly Brush White = Brushes.White;
-    static readonly Brush OnColor = new SolidColorBrush(Color.FromRgb(120, 200, 255));
-    static readonly Brush Faint = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
-    static readonly Brush Line = new SolidColorBrush(Color.FromArgb(70, 255, 255, 255));
     static Prefs P => Prefs.Current;
 
     const string PressKey = "Press {0} anywhere, even in a game, to open or close the bar on every monitor. Forgot the key? Right-click the GlassDock icon near the clock > Show bar.";
