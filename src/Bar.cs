@@ -119,11 +119,11 @@ partial class Bar : Window
         SourceInitialized += (_, _) =>
         {
             Handle = new WindowInteropHelper(this).Handle;
-            // GWL_EXSTYLE (-20) gains WS_EX_NOACTIVATE (0x08000000) and WS_EX_TOOLWINDOW (0x80).
+            // GWL_EXSTYLE gains WS_EX_NOACTIVATE and WS_EX_TOOLWINDOW.
             // Clicking the bar then never takes focus from the app the user is working in, and the
             // bar stays out of Alt+Tab. This runs in SourceInitialized because the window handle
             // exists only from that point.
-            Native.SetWindowLong(Handle, -20, Native.GetWindowLong(Handle, -20) | 0x08000000 | 0x80);
+            Native.SetWindowLong(Handle, Native.GWL_EXSTYLE, Native.GetWindowLong(Handle, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
             Native.Blur(Handle);
             // The hook sees every window move, so the astronaut can track the bar during the slide
             // animation.
@@ -227,10 +227,10 @@ partial class Bar : Window
     {
         if (Handle == IntPtr.Zero) return;
         System.Drawing.Point at = SpotNow((double)GetValue(ProgressProperty));
-        // HWND_TOPMOST (-1) with SWP_NOACTIVATE (0x0010) and SWP_NOSIZE (0x0001). It moves the
+        // HWND_TOPMOST (-1) with SWP_NOACTIVATE and SWP_NOSIZE. It moves the
         // window in device pixels, keeps its size, keeps it above other windows and does not
         // activate it. Left and Top would be in DIPs, which is why they are not used here.
-        Native.SetWindowPos(Handle, new IntPtr(-1), at.X, at.Y, 0, 0, 0x0010 | 0x0001);
+        Native.SetWindowPos(Handle, new IntPtr(-1), at.X, at.Y, 0, 0, Native.SWP_NOACTIVATE | Native.SWP_NOSIZE);
     }
     public System.Drawing.Point FinalCenter()
     {
@@ -1477,7 +1477,7 @@ partial class Bar : Window
             if (PresentationSource.FromVisual(p.Child) is not HwndSource source) return;
             // WS_EX_NOACTIVATE, so clicks in the popup keep focus where it was, as with the bar
             // itself.
-            Native.SetWindowLong(source.Handle, -20, Native.GetWindowLong(source.Handle, -20) | 0x08000000);
+            Native.SetWindowLong(source.Handle, Native.GWL_EXSTYLE, Native.GetWindowLong(source.Handle, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE);
             if (blur) Native.Blur(source.Handle);
         };
     }

@@ -82,11 +82,11 @@ internal static class Spotify
             if (h == nint.Zero) throw new Exception("Spotify didn't start");
         }
         var root = AutomationElement.FromHandle(h);
-        var style = Native.GetWindowLong(h, -20 /* GWL_EXSTYLE */);
+        var style = Native.GetWindowLong(h, Native.GWL_EXSTYLE);
         if (hide)
         {
             // Layered and all see-through, so nothing is seen in the moment it brings the window out.
-            Native.SetWindowLong(h, -20, style | 0x00080000);
+            Native.SetWindowLong(h, Native.GWL_EXSTYLE, style | 0x00080000);
             // Alpha 0 with flag 2, LWA_ALPHA, makes the window fully transparent.
             Native.SetLayeredWindowAttributes(h, 0, 0, 2);
             Native.ShowWindow(h, 4 /* SHOWNOACTIVATE — behind, and no focus change */);
@@ -121,7 +121,7 @@ internal static class Spotify
             if (hide)
             {
                 Native.ShowWindow(h, 7 /* SHOWMINNOACTIVE — back as it was */);
-                Native.SetWindowLong(h, -20, style);
+                Native.SetWindowLong(h, Native.GWL_EXSTYLE, style);
             }
         }
         await Task.Delay(600);    // a possible new track, so it's given time to come up
