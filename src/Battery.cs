@@ -6,7 +6,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Storage.Streams;
-using GattDevice = Windows.Devices.Bluetooth.BluetoothLEDevice;
 
 static class Battery {
     public record Device(string Name, string Kind, int Percent);
@@ -72,9 +71,9 @@ static class Battery {
 
         // LE peripherals: what Windows already reports for the address wins, GATT otherwise
         try {
-            foreach (var i in await DeviceInformation.FindAllAsync(GattDevice.GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus.Connected)))
+            foreach (var i in await DeviceInformation.FindAllAsync(BluetoothLEDevice.GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus.Connected)))
                 try {
-                    using var c = await GattDevice.FromIdAsync(i.Id);
+                    using var c = await BluetoothLEDevice.FromIdAsync(i.Id);
                     // An address already listed from the classic pass is not read again over GATT.
                     if (c is null || c.ConnectionStatus != BluetoothConnectionStatus.Connected || seen.Contains(c.BluetoothAddress)) continue;
                     // the property query above already carries the level for the same address, so asking
@@ -429,7 +428,7 @@ static class Battery {
     }
 
     // GATT on the same radio - Battery Level (0x2A19) per service instance
-    static async Task<int> GattLevel(GattDevice d) {
+    static async Task<int> GattLevel(BluetoothLEDevice d) {
         // Service and characteristic lookups may come from cache; the level itself is always read
         // fresh.
         var svc = await d.GetGattServicesForUuidAsync(GattServiceUuids.Battery, BluetoothCacheMode.Cached);
