@@ -381,7 +381,7 @@ static class Battery {
     internal static SafeFileHandle? Open(string path, bool readWrite) {
         // Shared read and write, open existing; overlapped only when read-write, as Ask needs
         // async I/O.
-        var h = CreateFileW(path, (uint)(readWrite ? unchecked((int)0xC0000000) : 0), 3, 0, 3, (uint)(readWrite ? 0x40000000 : 0), 0);
+        var h = CreateFileW(path, readWrite ? 0xC0000000 : 0, 3, 0, 3, readWrite ? 0x40000000u : 0, 0);
         if (!h.IsInvalid) return h;
         h.Dispose(); return null;
     }

@@ -146,7 +146,7 @@ static class Stats
     {
         // Negative deltas become 0 (counters dropping when an adapter leaves the sum), and seconds
         // is floored at 1 ms to avoid dividing by zero.
-        var bps = (double)(Math.Max(0, after - before)) / Math.Max(seconds, .001);
+        var bps = Math.Max(0, after - before) / Math.Max(seconds, .001);
         // From 1 MiB/s up it switches units, so 1,572,864 B/s shows as "1.5 MB/s" and 51,200 B/s
         // as "50 KB/s".
         return bps >= 1_048_576 ? $"{bps / 1_048_576:0.0} MB/s" : $"{bps / 1024:0} KB/s";
