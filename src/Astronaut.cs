@@ -188,12 +188,12 @@ internal sealed class Astronaut : Window
         Add(fig, Part(rightArm, Sprite(Arm, 46, 31, flip: true)));
 
         Add(head, Sprite(Helmet, 8, 0));
-        var ms = new Canvas();
-        Add(ms, new System.Windows.Shapes.Path
+        var headset = new Canvas();
+        Add(headset, new System.Windows.Shapes.Path
         { Data = Geometry.Parse("M7,22 C7,-9 53,-9 53,22"), Stroke = Dark, StrokeThickness = 4 });
-        Add(ms, Sprite(Cup, 2, 14));
-        Add(ms, Sprite(Cup, 48, 14, flip: true));
-        Add(head, phones = ms);
+        Add(headset, Sprite(Cup, 2, 14));
+        Add(headset, Sprite(Cup, 48, 14, flip: true));
+        Add(head, phones = headset);
         head.RenderTransform = nod;
         Add(fig, head);
         fig.RenderTransform = new TransformGroup { Children = { tilt, bob } };
