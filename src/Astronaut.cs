@@ -8,8 +8,8 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
-// Клики проходят насквозь (WS_EX_TRANSPARENT), окно не активируется (WS_EX_NOACTIVATE)
-// и не попадает в Alt+Tab (WS_EX_TOOLWINDOW).
+// Clicks pass through it (WS_EX_TRANSPARENT), the window is never activated (WS_EX_NOACTIVATE)
+// and it stays out of Alt+Tab (WS_EX_TOOLWINDOW).
 internal sealed class Astronaut : Window
 {
     public static Bar Host { get; private set; }
@@ -23,7 +23,7 @@ internal sealed class Astronaut : Window
         (edge switch { "Top" => "Float", "Left" or "Right" => "Hold", _ => "Sit" },
          headphones ? "Headphones" : "Speaker");
 
-    // Показ только по выбору пользователя, только на основном мониторе и не поверх игры.
+    // Shown only when the user chose it, only on the primary monitor, and never over a game.
     internal static bool Allowed(bool on, bool primary, bool gameInFront) => on && primary && !gameInFront;
 
     public static void ShowFor(Bar bar)
@@ -70,7 +70,7 @@ internal sealed class Astronaut : Window
 
     private const double W = 170, H = 170;
 
-    // ---------- Сцена ----------
+    // ---------- Scene ----------
 
     private static readonly Brush Outline =
         Frozen(new SolidColorBrush(Color.FromArgb(150, 90, 100, 120)));
@@ -84,7 +84,7 @@ internal sealed class Astronaut : Window
         ['Y'] = 0xFFD9DEE8, ['C'] = 0xFF78C8FF, ['g'] = 0xFF6EDC8C,
     };
 
-    // Пиксель-арт: символ — цвет из Palette, '.' прозрачна.
+    // Pixel art: each character is a colour from Palette, and '.' is transparent.
     internal static readonly string[] Helmet =
     {
         ".......KKKKKKKK.......", ".....KKWWWWWWWWKK.....", "....KWWWWWWWWWWWWK....",
@@ -176,8 +176,8 @@ internal sealed class Astronaut : Window
         fig = new Canvas();
         zzz = new Canvas();
 
-        // Фигура: антенна с огоньком, ноги, корпус, руки и голова с наушниками
-        // (видимость наушников решается в Arrange).
+        // The figure: the antenna with its light, legs, body, arms, and the head with headphones
+        // (Arrange decides whether the headphones show).
         fig.Children.Add(new System.Windows.Shapes.Line
         { X1 = 46, Y1 = 30, X2 = 46, Y2 = 22, Stroke = Frozen(new SolidColorBrush(Color.FromRgb(28, 34, 51))), StrokeThickness = 2 });
         Add(fig, light, 44, 18);
@@ -198,7 +198,7 @@ internal sealed class Astronaut : Window
         Add(fig, head);
         fig.RenderTransform = new TransformGroup { Children = { tilt, bob } };
 
-        // Кольца звукового поля вокруг колонки.
+        // Sound rings around the speaker.
         for (var i = 0; i < 2; i++)
         {
             var size = new ScaleTransform(1, 1, 16, 15);
@@ -221,7 +221,7 @@ internal sealed class Astronaut : Window
         Add(scene, speaker);
         scene.RenderTransform = mirror;
 
-        // ---------- Фон: звёзды ----------
+        // ---------- Background: stars ----------
         var bg = new Canvas { Width = W, Height = H };
 
         var star = Frozen(Geometry.Parse("M0,-4 L1,-1 4,0 1,1 0,4 -1,1 -4,0 -1,-1Z"));
@@ -233,7 +233,7 @@ internal sealed class Astronaut : Window
             stars.Add(s);
         }
 
-        // Падающая звезда с хвостом, пролетает слева направо.
+        // A shooting star with a tail, flying from left to right.
         var shooting = new Canvas { RenderTransform = shoot };
         Add(shooting, new System.Windows.Shapes.Line
         {
@@ -245,7 +245,7 @@ internal sealed class Astronaut : Window
 
         Add(bg, scene);
 
-        // Облачка сна.
+        // Sleep bubbles.
         for (var i = 0; i < 3; i++)
         {
             Add(zzz, new TextBlock
@@ -287,7 +287,7 @@ internal sealed class Astronaut : Window
         // Restart has already run, so this wave lasts until the next Restart or StopAll.
         Run(rightArm, RotateTransform.AngleProperty, wave);
         BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(400)));
-        // Во сне разговор не читается: замер раз в секунду достаточно.
+        // Asleep, there is no voice to follow, so one reading a second is enough.
         meter.Interval = TimeSpan.FromMilliseconds(asleep ? 1000 : 66);
         meter.Start();
     }
@@ -299,7 +299,7 @@ internal sealed class Astronaut : Window
         Hide();
     }
 
-    // ---------- Слух ----------
+    // ---------- Hearing ----------
 
     private bool Playing() => !Audio.Muted && Audio.Peak > 0.01;
 
@@ -307,7 +307,7 @@ internal sealed class Astronaut : Window
     {
         var voice = Audio.Muted ? 0f : Audio.Peak;
 
-        // Пересмотр устройства вывода раз в 3с.
+        // The output device is checked again every 3 s.
         if (++sinceDeviceCheck * meter.Interval.TotalSeconds >= 3)
         {
             sinceDeviceCheck = 0;
@@ -350,7 +350,7 @@ internal sealed class Astronaut : Window
                 quiet = 0;
             }
 
-            // Бодрствует: голос кивает, колонка пульсирует.
+            // Awake: the voice makes the head nod, and the speaker pulses.
             var step = TimeSpan.FromMilliseconds(66);
             // Each tick starts a short animation toward the new level rather than setting it, so
             // nods glide between readings; louder means a deeper nod, up to 16 degrees at peak 1.
@@ -367,7 +367,7 @@ internal sealed class Astronaut : Window
         }
     }
 
-    // ---------- Размещение ----------
+    // ---------- Placement ----------
 
     private void Arrange()
     {
@@ -451,14 +451,14 @@ internal sealed class Astronaut : Window
             Run(stars[i], OpacityProperty, Loop(0.15, 1, 1.3 + i * 0.37, begin: i * 0.4));
         }
 
-        // Огонёк антенны мигает: пятая часть цикла на полной яркости, остальное приглушён.
+        // The antenna light blinks: full brightness for a fifth of each cycle, dimmed for the rest.
         var halo = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromSeconds(1.6), RepeatBehavior = RepeatBehavior.Forever };
         halo.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromPercent(0)));
         halo.KeyFrames.Add(new DiscreteDoubleKeyFrame(0.15, KeyTime.FromPercent(0.2)));
         Run(light, OpacityProperty, Fps(halo));
 
-        // Редкий пролёт: появилась с полной непрозрачностью, уехала и не возвращается
-        // до следующего пролёта.
+        // A rare fly-by: the star appears fully opaque, crosses, and stays away until the next
+        // pass.
         foreach (var (prop, from, to) in new[]
         {
             (TranslateTransform.XProperty, -40d, 210d), (TranslateTransform.YProperty, 18d, 70d),
@@ -478,8 +478,8 @@ internal sealed class Astronaut : Window
         // The fly animation starts after 4 s; until then the star rests off the scene to the left.
         shoot.X = -100;
 
-        // Покачивание: во Float наклон корпуса, в Sit болтаются ноги, вне Sit — плавание
-        // вверх-вниз; во сне медленнее.
+        // Swaying: in Float the body tilts, in Sit the legs swing, and outside Sit the figure
+        // drifts up and down; all of it slower while asleep.
         if (place == "Float")
         {
             Run(tilt, RotateTransform.AngleProperty, Loop(-6, 6, asleep ? 6 : 4));
@@ -494,7 +494,7 @@ internal sealed class Astronaut : Window
             Run(bob, TranslateTransform.YProperty, Loop(-4, 4, asleep ? 4 : 2.8));
         }
 
-        // Колонка: лёгкое покачивание.
+        // The speaker bobs gently.
         if (gear == "Speaker")
         {
             Run(speakerBob, TranslateTransform.YProperty, Loop(-3, 3, 2.3, begin: 0.5));
@@ -521,7 +521,7 @@ internal sealed class Astronaut : Window
         {
             nod.Angle = 0;
 
-            // Кольца звукового поля расходятся от колонки.
+            // Sound rings spread out from the speaker.
             if (gear == "Speaker")
             {
                 for (var i = 0; i < rings.Count; i++)
@@ -538,7 +538,7 @@ internal sealed class Astronaut : Window
         }
     }
 
-    // ---------- Помощники ----------
+    // ---------- Helpers ----------
 
     private void Run(IAnimatable target, DependencyProperty prop, AnimationTimeline a, bool loop = true)
     {
